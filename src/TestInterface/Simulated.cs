@@ -6,21 +6,21 @@ namespace QBAT.TestInterface
     /// <summary>
     /// Arbitrary command.
     /// </summary>
-    public interface SimulatedArbCommands
+    public interface SimulatedArbCommands : TestCommand
     {
     }
 
     /// <summary>
     /// Configuration for the Simulated device.
     /// </summary>
-    public interface SimulatedConfig
+    public interface SimulatedConfig : TestConfig
     {
     }
 
     /// <summary>
     /// Parameters for the TestName test on the Simulated device.
     /// </summary>
-    public interface SimulatedParams
+    public interface SimulatedParams : TestParams
     {
         /// <summary>
         /// Satisfied by QSPRExport's TestName and Arguments properties, because QSPRExport passes

@@ -148,12 +148,12 @@ namespace QBAT.TestInterface
                     RunInitSequence();
                 }
                 // LOAD, LOAD_DEBUG_RESULTS and LOAD_RESET load with source display; LOAD_RUN and
-                // FULL load without it. Any other SequenceControl skips loading, running and
+                // LOAD_RUN_RESULTS load without it. Any other SequenceControl skips loading, running and
                 // collecting, leaving the result Failed.
                 if (testParams.SequenceControl == SequenceControl.LOAD ||
                     testParams.SequenceControl == SequenceControl.LOAD_RUN ||
                     testParams.SequenceControl == SequenceControl.LOAD_RESET ||
-                    testParams.SequenceControl == SequenceControl.FULL ||
+                    testParams.SequenceControl == SequenceControl.LOAD_RUN_RESULTS ||
                     testParams.SequenceControl == SequenceControl.LOAD_DEBUG_RESULTS)
                 {
                     bool dispSrcCode =  testParams.SequenceControl == SequenceControl.LOAD ||
@@ -169,7 +169,7 @@ namespace QBAT.TestInterface
                     result = SetBreakpointAndRunToMain(testParams);
                 }
                 if (testParams.SequenceControl == SequenceControl.LOAD_RUN ||
-                    testParams.SequenceControl == SequenceControl.FULL)
+                    testParams.SequenceControl == SequenceControl.LOAD_RUN_RESULTS)
                 {
                     RunTest(testParams);
                 }
@@ -180,7 +180,7 @@ namespace QBAT.TestInterface
                 {
                     result = QBATTestResult.Passed;
                 }
-                if (testParams.SequenceControl == SequenceControl.FULL ||
+                if (testParams.SequenceControl == SequenceControl.LOAD_RUN_RESULTS ||
                     testParams.SequenceControl == SequenceControl.LOAD_DEBUG_RESULTS)
                 {
                     result = CollectResults(testParams.JTAG_TimeoutMs);

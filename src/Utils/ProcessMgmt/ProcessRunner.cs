@@ -122,6 +122,7 @@ namespace QBAT.Utils.ProcessMgmt
             if (!success)
             {
                 process.Kill();
+                process.WaitForExit();
             }
 
             ProcessOutput result = new ProcessOutput() { StandardOutput = stdOut.ToString(), StandardError = stdErr.ToString(), ExitCode = process.ExitCode, TimedOut = !success, ExecutionTime = success ? process.ExitTime - process.StartTime : new TimeSpan(0, 0, 0, 0, timeoutMs) };
@@ -267,8 +268,9 @@ namespace QBAT.Utils.ProcessMgmt
                 return false;
             }
 
-            this.Result.TimedOut = !doneEvent.WaitOne(timeoutMs);
-            return !this.Result.TimedOut;
+            // The field, not Result: Result is null while the process runs.
+            this.result.TimedOut = !doneEvent.WaitOne(timeoutMs);
+            return !this.result.TimedOut;
         }
 
         /// <summary>

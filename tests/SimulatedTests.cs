@@ -1,0 +1,33 @@
+using QC.QTMInterface;
+using Xunit;
+
+namespace QBAT.Tests
+{
+    public class SimulatedTests
+    {
+        [Fact]
+        public void EveryTestPassesAndLoadAndExecuteLogsTheTest()
+        {
+            HostSession host = new HostSession("Identifier=dut1", "TestInterfaceType=Simulated");
+
+            Assert.Equal(TestResult.Passed, host.Run("ConfigureAndInitialize"));
+            Assert.Equal(TestResult.Passed, host.Run("LoadAndExecute", "TestName=blink", "Arguments=1 2"));
+            Assert.Equal(TestResult.Passed, host.Run("SendArbitraryCommand"));
+            Assert.Equal(TestResult.Passed, host.Run("Close"));
+
+            Assert.Contains("[Debug] Executing test: blink", host.Output);
+            Assert.Contains("[Debug] Test parameters: 1 2", host.Output);
+            Assert.Contains("[Test Results] Detailed Test Result: Passed", host.Output);
+        }
+
+        [Fact]
+        public void LoadAndExecuteOnAnIdentifierNeverConfiguredFails()
+        {
+            HostSession host = new HostSession("Identifier=dut1");
+            host.Run("ConfigureAndInitialize");
+
+            Assert.Equal(TestResult.Failed, host.Run("LoadAndExecute", "Identifier=dut2"));
+            Assert.Contains("[Debug] The identifier \"dut2\" has not been assigned.", host.Output);
+        }
+    }
+}
