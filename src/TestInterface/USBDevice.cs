@@ -15,7 +15,6 @@ namespace QBAT.TestInterface
     /// </summary>
     public class USBDevice
     {
-        private const string usbEnumKey = @"SYSTEM\CurrentControlSet\Enum\USB";
         // Interfaces of GUID_DEVINTERFACE_USB_HUB, one subkey per hub.
         private const string hubInterfacesKey = @"SYSTEM\CurrentControlSet\Control\DeviceClasses\{f18a0e88-c30c-11d0-8815-00a0c906bed8}";
 
@@ -95,36 +94,14 @@ namespace QBAT.TestInterface
         private HashSet<string> GetDriverKeys()
         {
             var driverKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            using (RegistryKey usb = Registry.LocalMachine.OpenSubKey(usbEnumKey))
+            USBDeviceManagement.ForEachDevice(instance =>
             {
-                if (usb == null)
+                string driver = instance.GetValue("Driver") as string;
+                if (driver != null && string.Equals(instance.GetValue("LocationInformation") as string, this.location, StringComparison.OrdinalIgnoreCase))
                 {
-                    return driverKeys;
+                    driverKeys.Add(driver);
                 }
-
-                foreach (string hardwareId in usb.GetSubKeyNames())
-                {
-                    using (RegistryKey hardware = usb.OpenSubKey(hardwareId))
-                    {
-                        if (hardware == null)
-                        {
-                            continue;
-                        }
-
-                        foreach (string instanceId in hardware.GetSubKeyNames())
-                        {
-                            using (RegistryKey instance = hardware.OpenSubKey(instanceId))
-                            {
-                                string driver = instance?.GetValue("Driver") as string;
-                                if (driver != null && string.Equals(instance.GetValue("LocationInformation") as string, this.location, StringComparison.OrdinalIgnoreCase))
-                                {
-                                    driverKeys.Add(driver);
-                                }
-                            }
-                        }
-                    }
-                }
-            }
+            });
             return driverKeys;
         }
 

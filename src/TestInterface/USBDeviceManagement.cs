@@ -23,51 +23,54 @@ namespace QBAT.TestInterface
         public static string[] GetUSBDeviceLocations(string name)
         {
             var locations = new List<string>();
+            ForEachDevice(instance =>
+            {
+                string location = instance.GetValue("LocationInformation") as string;
+                if (location == null || !Regex.IsMatch(location, @"^Port_#\d+"))
+                {
+                    return;
+                }
+
+                if (Contains(instance.GetValue("DeviceDesc") as string, name) || Contains(instance.GetValue("Mfg") as string, name))
+                {
+                    if (!locations.Exists(l => string.Equals(l, location, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        locations.Add(location);
+                    }
+                }
+            });
+            return locations.ToArray();
+        }
+
+        /// <summary>
+        /// Calls visit with each device entry, Enum\USB\&lt;VID_xxxx&amp;PID_xxxx&gt;\&lt;instance&gt;.
+        /// </summary>
+        internal static void ForEachDevice(Action<RegistryKey> visit)
+        {
             using (RegistryKey usb = Registry.LocalMachine.OpenSubKey(usbEnumKey))
             {
                 if (usb == null)
                 {
-                    return locations.ToArray();
+                    return;
                 }
 
-                // Enum\USB\<VID_xxxx&PID_xxxx>\<instance>
                 foreach (string hardwareId in usb.GetSubKeyNames())
                 {
                     using (RegistryKey hardware = usb.OpenSubKey(hardwareId))
                     {
-                        if (hardware == null)
-                        {
-                            continue;
-                        }
-
-                        foreach (string instanceId in hardware.GetSubKeyNames())
+                        foreach (string instanceId in hardware?.GetSubKeyNames() ?? new string[0])
                         {
                             using (RegistryKey instance = hardware.OpenSubKey(instanceId))
                             {
-                                if (instance == null)
+                                if (instance != null)
                                 {
-                                    continue;
-                                }
-
-                                string location = instance.GetValue("LocationInformation") as string;
-                                if (location == null || !Regex.IsMatch(location, @"^Port_#\d+"))
-                                {
-                                    continue;
-                                }
-
-                                if (Contains(instance.GetValue("DeviceDesc") as string, name) || Contains(instance.GetValue("Mfg") as string, name))
-                                {
-                                    if (!locations.Exists(l => string.Equals(l, location, StringComparison.OrdinalIgnoreCase)))
-                                    {
-                                        locations.Add(location);
-                                    }
+                                    visit(instance);
                                 }
                             }
                         }
                     }
                 }
             }
-            return locations.ToArray();
         }
 
         private static bool Contains(string value, string name)
