@@ -28,10 +28,21 @@ namespace QBAT.Tests
         }
 
         [Fact]
+        public void ShellCommandKillsAProcessAtItsTimeLimit()
+        {
+            ProcessResults result = ProcessRunner.ShellCommand(new ProcessStartInfo("sleep", "30"), 500);
+
+            Assert.True(result.TimedOut);
+            Assert.Equal(TimeSpan.FromMilliseconds(500), result.ExecutionTime);
+        }
+
+        [Fact]
         public void StartAsyncInInteractiveModePassesInputAndRaisesOutputLines()
         {
             List<string> lines = new List<string>();
-            ProcessRunner runner = new ProcessRunner(new ProcessStartInfo("sh", "-c \"read line; echo got $line\""), true);
+            // The sleep keeps the process running until WaitForExit waits: it returns false at once
+            // for a process that has already exited.
+            ProcessRunner runner = new ProcessRunner(new ProcessStartInfo("sh", "-c \"read line; echo got $line; sleep 1\""), true);
             runner.OnOutputLine += (object sender, DataReceivedEventArgs e) => lines.Add(e.Data);
 
             runner.StartAsync();

@@ -153,6 +153,7 @@ namespace QBAT.Utils.ProcessMgmt
             if (!success)
             {
                 process.Kill();
+                process.WaitForExit();
             }
 
             ProcessResults result = new ProcessResults { ExitCode = process.ExitCode, TimedOut = !success, ExecutionTime = success ? process.ExitTime - process.StartTime : new TimeSpan(0, 0, 0, 0, timeoutMs) };
