@@ -2,6 +2,7 @@ using QBAT.Utils.ProcessMgmt;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using Xunit;
 
 namespace QBAT.Tests
@@ -50,6 +51,33 @@ namespace QBAT.Tests
 
             Assert.True(runner.WaitForExit(10000));
             Assert.Contains("got ping", lines);
+        }
+
+        [Fact]
+        public void StartAsyncAgainReportsOnlyTheNewRun()
+        {
+            // Each run exits with the code it reads, a second after reading it.
+            ProcessRunner runner = new ProcessRunner(new ProcessStartInfo("sh", "-c \"read code; sleep 1; exit $code\""), true);
+
+            // Started again before the first run's Exited handler (2 s after its exit) has run.
+            runner.StartAsync();
+            runner.WriteLine("3");
+            Thread.Sleep(1500);
+            runner.StartAsync();
+            Thread.Sleep(2000);
+            Assert.True(runner.IsRunning);
+            runner.WriteLine("5");
+            Assert.True(runner.WaitForExit(10000));
+            Assert.Equal(5, runner.Result.ExitCode);
+
+            // Started again after a run that nobody waited for has ended.
+            runner.StartAsync();
+            runner.WriteLine("7");
+            Thread.Sleep(3500);
+            runner.StartAsync();
+            runner.WriteLine("9");
+            Assert.True(runner.WaitForExit(10000));
+            Assert.Equal(9, runner.Result.ExitCode);
         }
     }
 }

@@ -29,5 +29,19 @@ namespace QBAT.Tests
             Assert.Equal(TestResult.Failed, host.Run("LoadAndExecute", "Identifier=dut2"));
             Assert.Contains("[Debug] The identifier \"dut2\" has not been assigned.", host.Output);
         }
+
+        [Fact]
+        public void EachIdentifierGetsADeviceOfItsOwnTypeUntilItIsClosed()
+        {
+            HostSession host = new HostSession("Identifier=dut1");
+            host.Run("ConfigureAndInitialize");
+
+            Assert.Equal(TestResult.Failed, host.Run("ConfigureAndInitialize", "Identifier=dut2", "TestInterfaceType=USB_Serial", "COM_PORT=99"));
+            Assert.Contains("[Test Results] Failure reason: The specified COM port (COM99) is not active.", host.Output);
+
+            Assert.Equal(TestResult.Passed, host.Run("Close", "Identifier=dut1"));
+            Assert.Equal(TestResult.Failed, host.Run("LoadAndExecute"));
+            Assert.Contains("[Debug] The identifier \"dut1\" has not been assigned.", host.Output);
+        }
     }
 }

@@ -45,6 +45,16 @@ namespace QBAT.Tests
         }
 
         [Fact]
+        public void ReconfiguringWithAnotherPortRelaunchesTrace32()
+        {
+            this.host.Run("ConfigureAndInitialize");
+
+            Assert.Equal(TestResult.Passed, this.host.Run("ConfigureAndInitialize", "Port=20012"));
+            Assert.Contains("[Debug] Trace 32 application has exited.", this.host.Output);
+            Assert.Contains("[Test Results] T32 ID: T32_20012", this.host.Output);
+        }
+
+        [Fact]
         public void LoadRunResultsReturnsWhatTheProgramSets()
         {
             this.host.Run("ConfigureAndInitialize");

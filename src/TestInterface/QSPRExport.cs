@@ -20,9 +20,9 @@ namespace QBAT.TestInterface
         QBAT.Utils.Env.IQSPREnvUtils, USB_Config, TestConfig, USB_Params, TestParams, USB_Command, TestCommand
     {
         /// <summary>
-        /// Holds the interface created most recently. ExecuteConfigureAndInitialize creates a new
-        /// one only while openInterfaces is empty and reconfigures this instance otherwise, so
-        /// several identifiers can map to the same object.
+        /// Holds the interface configured most recently. ExecuteConfigureAndInitialize creates a new
+        /// one for an identifier that is not registered and reconfigures the registered one
+        /// otherwise.
         /// </summary>
         private ITestInterface device;
 
@@ -199,7 +199,7 @@ namespace QBAT.TestInterface
         public string Identifier { get; set; }
 
         /// <summary>
-        /// Only read while openInterfaces is empty; see ExecuteConfigureAndInitialize.
+        /// Only read while Identifier is not registered; see ExecuteConfigureAndInitialize.
         /// </summary>
         [QTMParameter(ParameterIOType.Input, ParentName = "GENERAL",
             TestList = "ConfigureAndInitialize",
@@ -282,9 +282,9 @@ namespace QBAT.TestInterface
         #region VERSION 1.2.0 INTERNAL
         private QBATTestResult ExecuteConfigureAndInitialize()
         {
-            // The type is chosen only when nothing is registered yet. After that,
-            // TestInterfaceType has no effect and the existing device is reconfigured.
-            if (openInterfaces.Count == 0)
+            // The type is chosen only when the identifier is not registered yet. After that,
+            // TestInterfaceType has no effect and the identifier's device is reconfigured.
+            if (!openInterfaces.TryGetValue(Identifier, out device))
             {
                 device = TestInterfaceFactory.CreateNew(TestInterfaceType);
             }
@@ -331,9 +331,10 @@ namespace QBAT.TestInterface
         {
             ITestInterface device = null;
             // An unknown identifier leaves device null, so nothing is closed and the test still
-            // passes.
+            // passes. A closed identifier is unregistered and needs ConfigureAndInitialize again.
             openInterfaces.TryGetValue(Identifier, out device);
             device?.Close();
+            openInterfaces.Remove(Identifier);
             return QBATTestResult.Passed;
         }
 

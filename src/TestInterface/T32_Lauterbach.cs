@@ -39,6 +39,9 @@ namespace QBAT.TestInterface
         private const string QBAT_WAIT_BREAK_SET = "1";
 
         private T32_Config configuration;
+        // The launch settings of the running Trace32. configuration is the caller's own object, so
+        // it already holds any new values.
+        private (int InstanceID, int Port, string Node, int NumPods, PodType PodType, string T32_Exe, int PacketLen) launched;
         private Process t32Exe;
         private T32API api;
         private NamedPipeServer pipe;
@@ -58,13 +61,13 @@ namespace QBAT.TestInterface
             // Any change to a field that shapes the launch closes the running Trace32 before the
             // new configuration is stored.
             if (this.configuration != null &&
-                (this.configuration.InstanceID != config.InstanceID ||
-                 this.configuration.Port != config.Port ||
-                 this.configuration.Node != config.Node || 
-                 this.configuration.NumPods != config.NumPods || 
-                 this.configuration.PodType != config.PodType ||
-                 this.configuration.T32_Exe != config.T32_Exe ||
-                 this.configuration.PacketLen != config.PacketLen))
+                (this.launched.InstanceID != config.InstanceID ||
+                 this.launched.Port != config.Port ||
+                 this.launched.Node != config.Node || 
+                 this.launched.NumPods != config.NumPods || 
+                 this.launched.PodType != config.PodType ||
+                 this.launched.T32_Exe != config.T32_Exe ||
+                 this.launched.PacketLen != config.PacketLen))
             {
                 Close();
             }
@@ -270,11 +273,12 @@ namespace QBAT.TestInterface
                 // Try to gracefully close the program
                 bool DidKill = t32Exe.CloseMainWindow();
                 // CloseMainWindow returns false when no close message could be sent, and the
-                // process is then killed. After a sent close, waits up to 10 s. t32Exe is cleared
-                // by the Exited handler, not here.
+                // process is then killed and waited for. After a sent close, waits up to 10 s.
+                // t32Exe is cleared by the Exited handler, which has run once the wait is over.
                 if (!DidKill)
                 {
                     t32Exe.Kill();
+                    t32Exe?.WaitForExit();
                 }
                 else
                 {
@@ -774,6 +778,7 @@ namespace QBAT.TestInterface
                 // Trace32 reads its settings from the generated file passed with -c, one file per
                 // configuration ID in the QBAT temp folder.
                 this.t32Exe = Process.Start(this.configuration.T32_Exe, $"-c {temp}");
+                this.launched = (configuration.InstanceID, configuration.Port, configuration.Node, configuration.NumPods, configuration.PodType, configuration.T32_Exe, configuration.PacketLen);
 
                 // Clean up whenever the process closes
                 t32Exe.Exited += (object sender, EventArgs e) =>
@@ -895,7 +900,7 @@ namespace QBAT.TestInterface
                             this.DebugLog("4) Type the command `IFCONFIG` into the command prompt and hit `Enter`");
                             this.DebugLog("5) In the box labeled 'device name' type the serial number located on the back of your Lauterbach Debug Pod and click `Save to device`");
                             this.DebugLog("Repeat until all Lauterbach Debug Pods have names");
-                            throw new Exception("ERROR TRACE32 SETUP FAILED");
+                            throw new SetupException("ERROR TRACE32 SETUP FAILED");
                         }
 
                         var hasUpperLetterAndDigits = Regex.IsMatch(configuration.Node, @"[A-Z][0-9]+");
@@ -905,7 +910,7 @@ namespace QBAT.TestInterface
                             this.DebugLog("It is recommended to rename this pod according to: http://docs.example/How_to_rename_a_Debug_Pod.");
                         }
                     }
-                    catch
+                    catch (Exception e) when (!(e is SetupException))
                     {
                         this.DebugLog("Failed trying to send Lauterbach get device ID string descriptor 17 to pod.");
                         this.DebugLog("The Lauterbach POD has old and outdated USB firmware.");
@@ -960,7 +965,7 @@ namespace QBAT.TestInterface
             }
             // This check comes first, so a stop/abort that ends the loop with retVal nonzero is
             // reported as SetupException.
-            if (retVal != 0 || tryCount > MAX_TRIES)
+            if (retVal != 0)
             {
                 throw new SetupException("Failed to connect to Trace32. Check JTAG is connected and target is up.");
             }

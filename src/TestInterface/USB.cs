@@ -78,10 +78,15 @@ namespace QBAT.TestInterface
             }
 
             // Recover blocks on an operator dialog and reruns the full configuration before the
-            // test goes on.
+            // test goes on. A cancelled recovery leaves the device without a connection.
             if (communication == null || !communication.IsConnected)
             {
                 Recover();
+            }
+            if (communication == null || !communication.IsConnected)
+            {
+                this.DebugLog("The device needs to be reset and reinitialized.");
+                return QBATTestResult.NotRun;
             }
 
             // Run the test
@@ -166,11 +171,11 @@ namespace QBAT.TestInterface
         {
             this.DebugLog("Auto-detecting a supported USB device...");
 
-            var searcher = new ManagementObjectSearcher("root\\cimv2", "SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%9008%(COM%)%'");
+            using var searcher = new ManagementObjectSearcher("root\\cimv2", "SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%9008%(COM%)%'");
             var deviceNames = new List<string>();
             var comPorts = new List<string>();
 
-            var resultCollection = searcher.Get();
+            using var resultCollection = searcher.Get();
             foreach (var device in resultCollection)
             {
                 string deviceName = device["Name"].ToString();
@@ -180,6 +185,7 @@ namespace QBAT.TestInterface
                 Match comPortMatch = Regex.Match(deviceName, @".*\((COM.*)\).*");
                 string comPort = comPortMatch.Groups[1].Value.Replace(" ", "");
                 comPorts.Add(comPort);
+                device.Dispose();
             }
 
             this.LogTestResult("Detected Devices", deviceNames.ToArray());

@@ -172,6 +172,8 @@ namespace QBAT.Utils.ProcessMgmt
                 throw new InvalidOperationException("This process is already active. Cannot start it again.");
             }
             Result = new ProcessResults();
+            // Clears a signal left by an earlier run that nobody waited for.
+            doneEvent.Reset();
             p = new Process();
             RegisterProcessEvents();
             p.StartInfo = startInfo;
@@ -207,18 +209,25 @@ namespace QBAT.Utils.ProcessMgmt
 
             // Runs on another thread after exit. It waits 2 s for buffered lines, records the
             // result and disposes the process, then signals doneEvent so WaitForExit returns.
+            // It keeps to its own run's process and result, as StartAsync may already have begun
+            // the next run.
+            Process process = p;
+            ProcessResults runResult = this.result;
             p.Exited += (sender, e) =>
             {
                 // Make sure no output remains buffered that has yet to be reported
                 Thread.Sleep(2000);
 
-                this.Result.ExitCode = p.ExitCode;
-                this.Result.ExecutionTime = p.ExitTime - p.StartTime;
+                runResult.ExitCode = process.ExitCode;
+                runResult.ExecutionTime = process.ExitTime - process.StartTime;
 
                 // Cleanup
-                p.Dispose();
-                p = null;
-                doneEvent.Set();  // Move on to any other tasks waiting for this process to finish executing
+                process.Dispose();
+                if (p == process)
+                {
+                    p = null;
+                    doneEvent.Set();  // Move on to any other tasks waiting for this process to finish executing
+                }
             };
         }
 

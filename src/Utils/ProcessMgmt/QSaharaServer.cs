@@ -59,8 +59,8 @@ namespace QBAT.Utils.ProcessMgmt
                 WorkingDirectory = Path.GetDirectoryName(elfFilePath),
                 // COM#
                 // Catch-22. QSaharaServer likes -p \\\\.\\COM# while QPSTServer likes -p COM#
-                // -s 13 is to choose a module to download.
-                Arguments = $"-p \\\\.\\{comPort} -s 13:{Path.GetFileName(elfFilePath)}",
+                // -s 13 is to choose a module to download. The file name is quoted, as it may hold spaces.
+                Arguments = $"-p \\\\.\\{comPort} -s \"13:{Path.GetFileName(elfFilePath)}\"",
             };
 
 
