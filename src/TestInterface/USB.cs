@@ -82,11 +82,11 @@ namespace QBAT.TestInterface
             if (communication == null || !communication.IsConnected)
             {
                 Recover();
-            }
-            if (communication == null || !communication.IsConnected)
-            {
-                this.DebugLog("The device needs to be reset and reinitialized.");
-                return QBATTestResult.NotRun;
+                if (communication == null || !communication.IsConnected)
+                {
+                    this.DebugLog("The device needs to be reset and reinitialized.");
+                    return QBATTestResult.NotRun;
+                }
             }
 
             // Run the test
