@@ -271,11 +271,11 @@ namespace QBAT.TestInterface
                 this.DebugLog("Closing Trace32 application connected to port " + port);
 
                 // Try to gracefully close the program
-                bool DidKill = t32Exe.CloseMainWindow();
+                bool closeMessageSent = t32Exe.CloseMainWindow();
                 // CloseMainWindow returns false when no close message could be sent, and the
                 // process is then killed and waited for. After a sent close, waits up to 10 s.
                 // t32Exe is cleared by the Exited handler, which has run once the wait is over.
-                if (!DidKill)
+                if (!closeMessageSent)
                 {
                     t32Exe.Kill();
                     t32Exe?.WaitForExit();
@@ -649,16 +649,16 @@ namespace QBAT.TestInterface
                     }
                     else if (ResultCode == RESULT_MULTI_TEST_HALT_GETC_WITH_CONFIRM)
                     {
-                        QBATMultiBox QBMultiBouthWithConfirm = new QBATMultiBox("QBAT Message", MessageString, QBATMultiBox.Mode.GET_CHAR, true);
-                        QBMultiBouthWithConfirm.ShowDialog();
-                        char RespChar = QBMultiBouthWithConfirm.GetLastChar();
+                        QBATMultiBox QBMultiBoxWithConfirm = new QBATMultiBox("QBAT Message", MessageString, QBATMultiBox.Mode.GET_CHAR, true);
+                        QBMultiBoxWithConfirm.ShowDialog();
+                        char RespChar = QBMultiBoxWithConfirm.GetLastChar();
                         Reply = "RESP_GETC " + RespChar;
                     }
                     else if (ResultCode == RESULT_MULTI_TEST_HALT_GETC_WITHOUT_CONFIRM)
                     {
-                        QBATMultiBox QBMultiBouthWithoutConfirm = new QBATMultiBox("QBAT Message", MessageString, QBATMultiBox.Mode.GET_CHAR, false);
-                        QBMultiBouthWithoutConfirm.ShowDialog();
-                        char RespChar = QBMultiBouthWithoutConfirm.GetLastChar(); 
+                        QBATMultiBox QBMultiBoxWithoutConfirm = new QBATMultiBox("QBAT Message", MessageString, QBATMultiBox.Mode.GET_CHAR, false);
+                        QBMultiBoxWithoutConfirm.ShowDialog();
+                        char RespChar = QBMultiBoxWithoutConfirm.GetLastChar(); 
                         Reply = "RESP_GETC " + RespChar;
                     }
                     else if (ResultCode == RESULT_UART_LOOP)
@@ -766,18 +766,18 @@ namespace QBAT.TestInterface
                 this.LogTestResult("T32 ID", configuration.ID());
 
                 // Write the temporary T32 file with all the configuration
-                string temp = QBAT_TEMP_FOLDER + configuration.ID() + ".t32";
-                string temp2 = configuration.ToT32FileString();
-                File.WriteAllText(temp, temp2);
+                string configFile = QBAT_TEMP_FOLDER + configuration.ID() + ".t32";
+                string configFileContents = configuration.ToT32FileString();
+                File.WriteAllText(configFile, configFileContents);
                 this.DebugLog("Trace 32 Config File Contents: ");
-                this.DebugLog(temp2);
-                this.LogTestResult("T32 Config File", temp);
+                this.DebugLog(configFileContents);
+                this.LogTestResult("T32 Config File", configFile);
 
                 // Launch the exe with the specified config
-                this.DebugLog($"Launching Trace32 Application with generated config file ({temp})...");
+                this.DebugLog($"Launching Trace32 Application with generated config file ({configFile})...");
                 // Trace32 reads its settings from the generated file passed with -c, one file per
                 // configuration ID in the QBAT temp folder.
-                this.t32Exe = Process.Start(this.configuration.T32_Exe, $"-c {temp}");
+                this.t32Exe = Process.Start(this.configuration.T32_Exe, $"-c {configFile}");
                 this.launched = (configuration.InstanceID, configuration.Port, configuration.Node, configuration.NumPods, configuration.PodType, configuration.T32_Exe, configuration.PacketLen);
 
                 // Clean up whenever the process closes
