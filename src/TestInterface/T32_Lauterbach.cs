@@ -741,8 +741,6 @@ namespace QBAT.TestInterface
         /// <exception cref="Exception">If unable to find JTAG pod or other initialization failure</exception>
         private void LaunchT32()
         {
-            string T32_Name = configuration.T32_Exe.Substring((configuration.T32_Exe.LastIndexOf("\\") + 1), (configuration.T32_Exe.Length - configuration.T32_Exe.LastIndexOf("\\") - 5));
-
             // Hung or orphaned Trace32 processes are cleared before a new instance is started.
             CleanupOldT32Processes();
 
@@ -935,8 +933,6 @@ namespace QBAT.TestInterface
                 this.api.Exit();
             }
 
-            T32API.Channel channel = new T32API.Channel();
-
             // Create the T32 API
             this.api = new T32API();
 
@@ -980,8 +976,8 @@ namespace QBAT.TestInterface
         {
             // A running Trace32 is killed if not responding, or closed if its parent is not a
             // running QSPR process; those started by a live QSPR are left alone.
-            List<Process> qsprProcs = Process.GetProcessesByName("QSPR").OfType<Process>().ToList();
-            List<Process> t32Procs = Process.GetProcessesByName("t32marm").OfType<Process>().ToList();
+            List<Process> qsprProcs = Process.GetProcessesByName("QSPR").ToList();
+            List<Process> t32Procs = Process.GetProcessesByName("t32marm").ToList();
             t32Procs = t32Procs.Union(Process.GetProcessesByName("t32marm64")).ToList();
 
             List<int> qsprProcIds = new List<int>();
@@ -1022,9 +1018,9 @@ namespace QBAT.TestInterface
         private bool AtBreakpoint()
         {
             string file = QBAT_TEMP_FOLDER + configuration.ID() + "_stacktrace.txt";
-            if (Directory.Exists(QBAT_TEMP_FOLDER + configuration.ID() + "_stacktrace.txt"))
+            if (Directory.Exists(file))
             {
-                Directory.Delete(QBAT_TEMP_FOLDER + configuration.ID() + "_stacktrace.txt");
+                Directory.Delete(file);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(file));
 
@@ -1258,10 +1254,8 @@ namespace QBAT.TestInterface
             // characters.
             for (int argAddr = arg_addr; argAddr < arg_end_addr; argAddr++)
             {
-                // Create the tempArray that will hold the output of the command
-                byte[] tempData;
-                byte[] tempArray = new byte[1];
-                tempData = tempArray;
+                // Create the array that will hold the output of the command
+                byte[] tempData = new byte[1];
 
                 // Actually Read the memory
                 int retVal = api.ReadMemory(argAddr, 1, ref tempData, 1);

@@ -32,8 +32,7 @@ namespace QBAT.TestInterface
             }
             // Requires a public parameterless constructor; otherwise Activator throws
             // MissingMethodException. Each call returns a new instance.
-            ITestInterface newTest = (ITestInterface)Activator.CreateInstance(att.ImplementationType);
-            return newTest;
+            return (ITestInterface)Activator.CreateInstance(att.ImplementationType);
         }
 
     }

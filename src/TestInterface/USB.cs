@@ -217,9 +217,7 @@ namespace QBAT.TestInterface
             config.COM_PORT = config.COM_PORT.Trim().Replace(" ", "").ToUpper();
 
             // #COM_PORT to COMX
-            int n;
-            bool isNumber = int.TryParse(config.COM_PORT, out n);
-            if (isNumber)
+            if (int.TryParse(config.COM_PORT, out _))
             {
                 config.COM_PORT = "COM" + config.COM_PORT;
             }

@@ -23,13 +23,6 @@ public class T32API
     private Target target;
 
     /// <summary>
-    /// A connection channel of the API.
-    /// </summary>
-    public class Channel
-    {
-    }
-
-    /// <summary>
     /// Sets a connection setting such as "PORT=".
     /// </summary>
     public int Config(string key, string value)

@@ -64,8 +64,7 @@ namespace QBAT.Utils.ProcessMgmt
             };
 
 
-            ProcessOutput result = ProcessRunner.ExecuteSync(qSaharaServerInfo, 10000);
-            return result;
+            return ProcessRunner.ExecuteSync(qSaharaServerInfo, 10000);
         }
     }
 }
